@@ -154,6 +154,12 @@ internal class Program
             }
         }
 
+        public void Add(in string activity, in ConvertStatusEm status)
+        {
+            AddToDic(_TotalActivitiesDic, activity);
+            AddToDic(GetTargetDic(status), activity);
+        }
+
         public IReadOnlyDictionary<string, int> TotalActivitiesDic => _TotalActivitiesDic;
         public IReadOnlyDictionary<string, int> ConvertedActivitiesDic => _ConvertedActivitiesDic;
         public IReadOnlyDictionary<string, int> UnconvertedActivitiesDic => _UnconvertedActivitiesDic;
@@ -178,8 +184,13 @@ internal class Program
         public string ToText()
         {
             var sb = new System.Text.StringBuilder();
+            var counters = new[] { ("Total", TotalActivitiesDic), ("Converted", ConvertedActivitiesDic), ("Unconverted", UnconvertedActivitiesDic), ("Unconverted navigates", UnconvertedNavigatesDic), ("Half converted", HalfConvertedActivitiesDic), ("Commented", CommentedActivitiesDic), ("Exceptions", ExceptionActivitiesDic) };
+            foreach (var (name, dic) in counters.Where(c => c.Item2.Count > 0))
+            {
+                sb.AppendLine($"{name}: {string.Join(", ", dic.Select(p => $"{p.Key} {p.Value}"))}");
+            }
 
-            return sb.ToString();
+            return sb.ToString().TrimEnd();
         }
     }
 
