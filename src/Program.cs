@@ -68,9 +68,9 @@ internal class Program
             // printed, including when standard input was blank.
             var msgs = logger.GetMsgs();
             // Orders messages by category value, highest first, except that any category with bit
-            // 4 set sorts after one without it. The comparer is not symmetric when both categories
-            // have bit 4 set, so their relative order follows plain descending value.
-            var sortedMsgs = msgs.OrderBy(m => m.Category, Comparer<MsgCategoryEm>.Create((c1, c2) => ((int)c1 & 4) == 4 && ((int)c2 & 4) != 4 ? 1 : (int)c2 - (int)c1));
+            // 4 set sorts after one without it. When both or neither have bit 4 set, their relative
+            // order follows plain descending value.
+            var sortedMsgs = msgs.OrderBy(m => m.Category, Comparer<MsgCategoryEm>.Create((c1, c2) => ((int)c1 & 4) != ((int)c2 & 4) ? ((int)c1 & 4) - ((int)c2 & 4) : (int)c2 - (int)c1));
 
             var jsonOptions = new JsonSerializerOptions()
             {
