@@ -111,11 +111,11 @@ internal class Program
         ConvertSettings convertSettings = new(true);
 
         // No-op progress hooks; the console tool reports nothing between stages.
-        StartEndCallback startEndCallback = new(Start: () => { }, End: () => { });
+        StartEndCallback convertCallback = new(Start: () => { }, End: () => { });
         StartEndCallback linkCallback = new(Start: () => { }, End: () => { });
         StartEndCallback arrangementCallback = new(Start: () => { }, End: () => { });
         StartEndCallback saveCallback = new(Start: () => { }, End: () => { });
-        ProgessCallback callback = new(startEndCallback, linkCallback, arrangementCallback, saveCallback);
+        ProgessCallback callback = new(convertCallback, linkCallback, arrangementCallback, saveCallback);
 
         // Cancellation is never requested here, so this callback only throws if the convertor
         // triggers it.
