@@ -122,7 +122,7 @@ internal class Program
         var canceller = Helpers.ICancellation.Create(() => throw new OperationCanceledException());
         IConvertStatistics statistics = new ClassConvertStatistics();
 
-        _ = convert.Convert(in psSourceCode!, in sherpaResultProcessPath, in convertSettings, in logger, canceller, callback, in statistics);
+        _ = convert.Convert(in psSourceCode, in sherpaResultProcessPath, in convertSettings, in logger, canceller, callback, in statistics);
     }
 
     private record ProgessCallback(IStartEndCallback Convert, IStartEndCallback Link, IStartEndCallback Arrangement, IStartEndCallback Save) : IProgessCallback;
